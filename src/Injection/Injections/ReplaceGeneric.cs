@@ -1,0 +1,72 @@
+using Microsoft.CodeAnalysis;
+using DalviVex.Injection.Base;
+
+namespace DalviVex.Injection.Injections
+{
+    /// <summary> 泛型替换器 </summary>
+    public class ReplaceGeneric(INamedTypeSymbol serviceType, INamedTypeSymbol tmplementType)
+    {
+        /// <summary> 替换后的类型 </summary>
+        public INamedTypeSymbol TmplementType => resType ??= GetTmplementType();
+        private INamedTypeSymbol? resType;
+
+        /// <summary>
+        /// Closes an open generic implementation over the service's type arguments, matched by type
+        /// parameter name. Example: Impl&lt;T&gt; : IRepo&lt;T&gt; with service IRepo&lt;int&gt;
+        /// gives Impl&lt;int&gt;.
+        /// </summary>
+        private INamedTypeSymbol GetTmplementType()
+        {
+            if (!tmplementType.IsGenericType || tmplementType.EqualsDefault(serviceType))
+            {
+                return tmplementType;
+            }
+
+            var targetType = FindTargetType();
+            var types = GetTypes(targetType).ToArray();
+            return tmplementType.Construct(types);
+        }
+
+        /// <summary>
+        /// Parameters of the implementation whose names are absent from the matched base or
+        /// interface are skipped, so Construct receives fewer arguments than it needs and can fail.
+        /// </summary>
+        private IEnumerable<ITypeSymbol> GetTypes(INamedTypeSymbol targetType)
+        {
+            var types = targetType.TypeArguments
+                .Select((t, i) => (t, i))
+                .ToDictionary(x => x.t.Name, x => x.i);
+
+            foreach (var type in tmplementType.TypeParameters)
+            {
+                if (!types.TryGetValue(type.Name, out var i)) continue;
+
+                yield return serviceType.TypeArguments[i];
+            }
+        }
+
+        /// <summary>
+        /// Base classes are searched before interfaces; if none share the service's original
+        /// definition the implementation itself is used for matching names.
+        /// </summary>
+        private INamedTypeSymbol FindTargetType()
+        {
+            var originalD = serviceType.OriginalDefinition;
+            foreach (var type in GetBaseTypes(tmplementType).Concat(tmplementType.AllInterfaces))
+            {
+                if (type.OriginalDefinition.EqualsDefault(originalD)) return type;
+            }
+            return tmplementType;
+        }
+
+        private IEnumerable<INamedTypeSymbol> GetBaseTypes(INamedTypeSymbol namedType)
+        {
+            var baseType = namedType.BaseType;
+            while (baseType is not null)
+            {
+                yield return baseType;
+                baseType = baseType.BaseType;
+            }
+        }
+    }
+}
