@@ -1,7 +1,9 @@
 using Microsoft.CodeAnalysis;
 using System.Collections.Generic;
 
-static class Extends
+namespace DalviVex;
+
+static partial class Extends
 {
 
     /// <summary>

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace DalviVex
 {
-    internal static class Extends
+    internal static partial class Extends
     {
 
         /// <summary>
@@ -33,6 +33,14 @@ namespace DalviVex
         public static string GetFileLineInfo(this SyntaxNode node, string projectdir = "^")
         {
             return node.GetLocation().GetLineSpan().GetFileLineInfo(projectdir);
+        }
+
+        /// <summary>
+        /// 泛型替换, 见 ReplaceGeneric
+        /// </summary>
+        public static INamedTypeSymbol ReplaceGenericArgument(this INamedTypeSymbol serviceType, INamedTypeSymbol implementType)
+        {
+            return new Injection.Injections.ReplaceGeneric(serviceType, implementType).TmplementType;
         }
 
         public static ITypeSymbol UnNull(this ITypeSymbol type)

@@ -15,7 +15,7 @@ namespace DalviVex
     {
         internal string use_method_name = "_use_method_name";
         internal string root_namespace = "_root_namespace";
-        internal string class_name = nameof(DalviVexInjectionExtensions);
+        internal string class_name = "DalviVexInjectionExtensions";
         /// <summary>
         /// Static, so every generator instance and node sees the last project directory read; it is
         /// used to print relative file locations.

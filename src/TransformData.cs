@@ -9,6 +9,8 @@ namespace DalviVex
         /// 生成器提供的包含语义模型以及语法对象的上下文对象
         /// </summary>
         public readonly GeneratorSyntaxContext Context = context;
+        public SemanticModel SemanticModel => Context.SemanticModel;
+        public SyntaxNode SyntaxNode => Context.Node;
         public Compilation Compilation => SemanticModel.Compilation;
         public SyntaxTree SyntaxTree => SyntaxNode.SyntaxTree;
 

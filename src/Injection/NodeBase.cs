@@ -24,6 +24,7 @@ internal abstract class NodeBase
 internal abstract class NodeBase<TNode> : NodeBase where TNode : SyntaxNode
 {
     public TNode Node { get; }
+    protected NodeBase(TransformData data) : base(data) => Node = (TNode)data.SyntaxNode;
     /// <summary>
     /// 写入编译时异常信息
     /// </summary>

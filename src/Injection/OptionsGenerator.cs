@@ -16,7 +16,7 @@ namespace DalviVex.Injection;
 /// call inside a generated g_configure partial method.
 /// </summary>
 [Generator]
-public class OptionsGenerator : GeneratorBase
+public class OptionsGenerator : Base.GeneratorBase
 {
     protected override IncrementalValuesProvider<TransformData> GetCollects(
         IncrementalGeneratorInitializationContext context)

@@ -16,6 +16,7 @@ namespace DalviVex.Injection
         /// Compared as a prefix against the attribute constructor's containing type.
         /// </summary>
         protected override string TargetType => "DalviVex.AddOptionsAttribute<TOptions>";
+        public OptionsNode(TransformData data) : base(data) => compilation = data.Compilation;
         public string Key { get; private set; }
         public string Name { get; private set; }
         public INamedTypeSymbol OptionsType { get; private set; }

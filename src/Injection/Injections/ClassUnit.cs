@@ -17,6 +17,12 @@ public class ClassUnit : InjectionUnitBase
 
     public override SyntaxNode Node { get; set; }
 
+    public ClassUnit(TransformData data, ClassDeclarationSyntax classDeclaration) : base(data)
+    {
+        this.classDeclaration = classDeclaration;
+        Node = classDeclaration;
+    }
+
     /// <summary>
     /// 类
     /// </summary>

@@ -1,5 +1,6 @@
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 using System;
 using System.CodeDom.Compiler;
@@ -15,6 +16,12 @@ namespace DalviVex.Injection.Injections;
 public class ConstructorUnit : InjectionUnitBase
 {
     public override SyntaxNode Node { get; set; }
+
+    public ConstructorUnit(TransformData data, ConstructorDeclarationSyntax constructorDeclaration) : base(data)
+    {
+        Constructor = (IMethodSymbol)data.GetDeclaredSymbol(constructorDeclaration)!;
+        Node = constructorDeclaration;
+    }
 
     /// <summary>
     /// 构造函数

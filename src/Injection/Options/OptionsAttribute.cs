@@ -127,7 +127,7 @@ public class OptionsAttribute(TransformData data) : AttributeBase<OptionsClassUn
     {
         var typeSymbol = GetTypeSymbol() ?? throw new Exception("不应为空");
         Error.CheckInstanceType(typeSymbol, data.Compilation, optionsTypeNode ?? data.SyntaxNode);
-        writer.WriteLine("// " + AttributeSyntax.GetFileLineInfo(project_dir!));
+        writer.WriteLine("// " + AttributeSyntax.GetFileLineInfo(Base.GeneratorBase.project_dir!));
 
         var parameters = new List<string>();
 

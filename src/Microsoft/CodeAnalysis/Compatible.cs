@@ -22,6 +22,8 @@ namespace System.Runtime.CompilerServices
         Inherited = false)]
     internal sealed partial class NullableAttribute : Attribute
     {
+        public readonly byte[] NullableFlags;
+
         public NullableAttribute(byte i)
         {
             // A single flag applies to the whole type, while the array form carries one flag per
@@ -42,6 +44,8 @@ namespace System.Runtime.CompilerServices
         Inherited = false)]
     internal sealed partial class NullableContextAttribute : Attribute
     {
+        public readonly byte Flag;
+
         public NullableContextAttribute(byte i)
         {
             Flag = i;
@@ -51,6 +55,8 @@ namespace System.Runtime.CompilerServices
     [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
     internal sealed partial class RefSafetyRulesAttribute : Attribute
     {
+        public readonly int Version;
+
         public RefSafetyRulesAttribute(int i)
         {
             Version = i;
