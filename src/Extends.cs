@@ -107,9 +107,17 @@ namespace DalviVex
         {
             textWriter.WriteLine('{');
             textWriter.Indent++;
-            action.Invoke();
-            textWriter.Indent--;
-            textWriter.WriteLine('}');
+            // The scope is closed even when the action throws, so a failing part leaves no open
+            // brace behind.
+            try
+            {
+                action.Invoke();
+            }
+            finally
+            {
+                textWriter.Indent--;
+                textWriter.WriteLine('}');
+            }
             return textWriter;
         }
 

@@ -18,4 +18,19 @@ public class InjectionGeneratorTests
         Assert.Equal(clock, descriptor.ServiceType);
         Assert.Equal(clock, descriptor.ImplementationType);
     }
+
+    [Fact]
+    public void A_failing_registration_leaves_its_diagnostic_and_the_next_one_still_registers()
+    {
+        var run = new Generate("""
+            [AddService(ServiceLifetime.Singleton, Factory = nameof(Create))]
+            public class A { internal A Create(IServiceProvider s) => new A(); }
+
+            [AddService(ServiceLifetime.Singleton)]
+            public class Good { }
+            """);
+
+        Assert.Equal("sc04", Assert.Single(run.GeneratorDiagnostics).Id);
+        Assert.Equal(run.Type("Good"), Assert.Single(run.Use()).ServiceType);
+    }
 }
