@@ -82,6 +82,9 @@ internal sealed class Generate
         return services;
     }
 
+    /// <summary> Reads a property of an object of the compiled source </summary>
+    public static object? Get(object target, string property) => target.GetType().GetProperty(property)!.GetValue(target);
+
     private sealed class ConfigOptions((string Key, string Value)[] options) : AnalyzerConfigOptionsProvider
     {
         private static readonly Options Empty = new([]);
