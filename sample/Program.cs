@@ -12,7 +12,8 @@ using var provider = new ServiceCollection().UseSample(config).BuildServiceProvi
 
 var clock = provider.GetRequiredService<Clock>();
 Console.WriteLine($"Clock (singleton): {clock.GetType().Name}, same instance: {ReferenceEquals(clock, provider.GetRequiredService<Clock>())}");
-Console.WriteLine($"IGreeter -> {provider.GetRequiredService<IGreeter>().GetType().Name}: {provider.GetRequiredService<IGreeter>().Greet()}");
+var greeter = provider.GetRequiredService<IGreeter>();
+Console.WriteLine($"IGreeter -> {greeter.GetType().Name}: {greeter.Greet()}");
 Console.WriteLine($"GreetingOptions.Text: {provider.GetRequiredService<IOptions<GreetingOptions>>().Value.Text}");
 
 [AddService(ServiceLifetime.Singleton)]
