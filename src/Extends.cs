@@ -91,9 +91,9 @@ namespace DalviVex
         /// <returns></returns>
         public static bool IsTypeParameter(this ITypeSymbol type)
         {
-            // A type with no containing module is also counted as a type parameter; this covers
-            // the error-typed arguments of an unbound generic, which belong to no module.
-            return type is ITypeParameterSymbol || type.ContainingModule is null;
+            // The error-typed arguments of an unbound generic, which belong to no module, also
+            // count; arrays and dynamic have no module either but are real type arguments.
+            return type is ITypeParameterSymbol || type is { TypeKind: TypeKind.Error, ContainingModule: null };
         }
 
 

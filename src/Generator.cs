@@ -58,7 +58,7 @@ namespace DalviVex
             // namespace line.
             if (globalOptions.TryGetValue("build_property.rootnamespace", out var root_namespace) && root_namespace.Trim() is { Length: > 0 })
             {
-                this.root_namespace = root_namespace;
+                this.root_namespace = root_namespace.Trim();
             }
             // Dots become underscores so the name stays a valid identifier, e.g. "My.App" gives
             // "UseMy_App".

@@ -46,7 +46,7 @@ namespace DalviVex.Injection
         /// <returns></returns>
         public static Error CreateUnexpected(SyntaxNode? node = null)
         {
-            return  new Error($"非预期表达式:{node}");
+            return  new Error($"非预期表达式:{node}", node);
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace DalviVex.Injection
             {
                 InvocationExpressionSyntax exp => Create(ref data, exp),
                 LiteralExpressionSyntax literal => Create(ref data, literal, targetType),
-                _ => throw Error.CreateUnexpected(null!),
+                _ => throw Error.CreateUnexpected(node),
             };
         }
 

@@ -36,6 +36,7 @@ class ServiceNode : AttributeBase
     /// 指定键
     /// </summary>
     public object? Keyed { get; private set; }
+    private ITypeSymbol? keyedType;
 
     /// <summary>
     /// 尝试添加
@@ -81,6 +82,7 @@ class ServiceNode : AttributeBase
         {
             case "Keyed":
                 Keyed = value.Value;
+                keyedType = data.GetTypeSymbol(exp);
                 break;
 
             // A TryAdd or Index value that does not parse leaves the current value and falls
@@ -207,16 +209,11 @@ class ServiceNode : AttributeBase
         if (Keyed == null)
             return false;
 
-        var keydType = Keyed.GetType();
-        var quotation = "\"";
-        // Primitive keys such as 5 or true are written bare; any other key, for example a string,
-        // is wrapped in double quotes, so "a" becomes "a" in quotes and 5 stays 5.
-        if (keydType.IsPrimitive && keydType.IsValueType)
-        {
-            quotation = string.Empty;
-        }
-
-        textWriter.WriteLine($"object? keyed = {quotation}{Keyed}{quotation};");
+        // The key is written as a C# literal, so true stays lower case and a string or char is
+        // quoted and escaped; it is cast to the key expression's type, so an enum or long key
+        // keeps its type, e.g. (MyEnum)(1).
+        var literal = SymbolDisplay.FormatPrimitive(Keyed, quoteStrings: true, useHexadecimalNumbers: false);
+        textWriter.WriteLine($"object? keyed = {(keyedType is null ? literal : $"({keyedType.ToDisplayString()})({literal})")};");
 
         argList.Add($"keyed");
         return true;

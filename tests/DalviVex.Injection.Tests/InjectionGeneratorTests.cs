@@ -38,27 +38,37 @@ public class InjectionGeneratorTests
             public interface IS<T> { }
             [AddService<IS<long>>(ServiceLifetime.Scoped)]
             public class H<T> : IS<T> { }
+            [AddService<IS<int[]>>(ServiceLifetime.Scoped)]
+            public class A : IS<int[]> { }
             """);
 
         using var provider = run.Use().BuildServiceProvider();
         Assert.Equal(run.Type("Clock"), provider.GetRequiredService(run.Type("IClock")).GetType());
         Assert.Equal(run.Type("Repo`1").MakeGenericType(typeof(int)), provider.GetRequiredService(run.Type("IRepo`1").MakeGenericType(typeof(int))).GetType());
         Assert.Equal(run.Type("H`1").MakeGenericType(typeof(long)), provider.GetRequiredService(run.Type("IS`1").MakeGenericType(typeof(long))).GetType());
+        Assert.Equal(run.Type("A"), provider.GetRequiredService(run.Type("IS`1").MakeGenericType(typeof(int[]))).GetType());
     }
 
     [Fact]
-    public void Keyed_registers_by_a_string_or_a_number_key()
+    public void Keyed_registers_by_a_string_number_bool_char_or_enum_key()
     {
         var run = new Generate("""
             [AddService(ServiceLifetime.Singleton, Keyed = "a")]
             [AddService(ServiceLifetime.Singleton, Keyed = 5)]
+            [AddService(ServiceLifetime.Singleton, Keyed = true)]
+            [AddService(ServiceLifetime.Singleton, Keyed = 'c')]
+            [AddService(ServiceLifetime.Singleton, Keyed = Side.Right)]
             public class K { }
+            public enum Side { Left, Right }
             """);
 
         using var provider = run.Use().BuildServiceProvider();
         var k = run.Type("K");
         Assert.IsType(k, provider.GetRequiredKeyedService(k, "a"));
         Assert.IsType(k, provider.GetRequiredKeyedService(k, 5));
+        Assert.IsType(k, provider.GetRequiredKeyedService(k, true));
+        Assert.IsType(k, provider.GetRequiredKeyedService(k, 'c'));
+        Assert.IsType(k, provider.GetRequiredKeyedService(k, Enum.ToObject(run.Type("Side"), 1)));
         Assert.Null(provider.GetService(k));
     }
 

@@ -50,9 +50,7 @@ namespace DalviVex.Injection.Base
                 var value = _rootNS.Trim();
                 if (value is { Length: > 0 })
                 {
-                    // The untrimmed value is stored although trimming decided whether it is used,
-                    // so surrounding spaces reach the namespace line.
-                    root_namespace = _rootNS;
+                    root_namespace = value;
                 }
             }
             // Derived from the root namespace before the override check. Example: "My.App" gives

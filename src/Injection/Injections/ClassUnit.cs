@@ -47,7 +47,7 @@ public class ClassUnit : InjectionUnitBase
     {
         arguments.Add("implement");
         // Example: for class Foo this writes var implement = typeof(Foo); and passes implement as
-        // a registration argument.
-        writer.WriteLine($"var implement = typeof({Type.ToDisplayString()});");
+        // a registration argument. A generic class takes the attribute's generic replacement.
+        writer.WriteLine($"var implement = typeof({attribute.ReplaceGeneric.TmplementType.TryUnGeneric().ToDisplayString()});");
     }
 }

@@ -76,7 +76,7 @@ public class FactoryUnit : InjectionUnitBase
             return GetMethod(data, literal, type);
         }
 
-        throw Error.CreateUnexpected(null);
+        throw Error.CreateUnexpected(node);
     }
 
     private IMethodSymbol GetMethod(TransformData data, LiteralExpressionSyntax node, INamedTypeSymbol type)

@@ -1,4 +1,5 @@
 using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using DalviVex.Injection.Base;
 using System.CodeDom.Compiler;
@@ -68,6 +69,7 @@ namespace DalviVex.Injection.Injections
 
         /// <summary> 服务键 </summary>
         public object? Keyed { get; private set; }
+        private ITypeSymbol? keyedType;
 
         /// <summary> 尝试添加服务 </summary>
         public bool TryAdd { get; private set; }
@@ -120,6 +122,7 @@ namespace DalviVex.Injection.Injections
                     // A key of null leaves IsKeyed false, so a null key yields a plain non-keyed
                     // registration.
                     Keyed = value.Value;
+                    keyedType = data.GetTypeSymbol(expression);
                     IsKeyed = Keyed is not null;
                     break;
                 // The when guards mean a TryAdd or Index value that does not parse falls to the
@@ -243,12 +246,12 @@ namespace DalviVex.Injection.Injections
         {
             if (Keyed is null) return;
 
-            var type = Keyed.GetType();
             arguments.Add("keyed");
-            // Primitive keys are written bare and every other key is wrapped in quotes. The text
-            // is not escaped, so a string key containing a quote or backslash yields invalid code.
-            var str = type.IsPrimitive ? "" : "\"";
-            writer.WriteLine($"object? keyed = {str}{Keyed}{str};");
+            // The key is written as a C# literal, so true stays lower case and a string or char is
+            // quoted and escaped; it is cast to the key expression's type, so an enum or long key
+            // keeps its type, e.g. (MyEnum)(1).
+            var literal = SymbolDisplay.FormatPrimitive(Keyed, quoteStrings: true, useHexadecimalNumbers: false);
+            writer.WriteLine($"object? keyed = {(keyedType is null ? literal : $"({keyedType.ToDisplayString()})({literal})")};");
         }
 
         private string GetMethodName()

@@ -35,7 +35,8 @@ namespace DalviVex.Injection.Injections
         {
             var types = targetType.TypeArguments
                 .Select((t, i) => (t, i))
-                .ToDictionary(x => x.t.Name, x => x.i);
+                .GroupBy(x => x.t.Name)
+                .ToDictionary(x => x.Key, x => x.First().i);
 
             foreach (var type in tmplementType.TypeParameters)
             {
