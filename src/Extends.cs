@@ -43,6 +43,18 @@ namespace DalviVex
             return new Injection.Injections.ReplaceGeneric(serviceType, implementType).TmplementType;
         }
 
+        /// <summary>
+        /// 服务键的代码
+        /// </summary>
+        public static string GetKeyedCode(this object key, ITypeSymbol? type)
+        {
+            // The key is written as a C# literal, so true stays lower case and a string or char is
+            // quoted and escaped; it is cast to the key expression's type, so an enum or long key
+            // keeps its type, e.g. (MyEnum)(1).
+            var literal = Microsoft.CodeAnalysis.CSharp.SymbolDisplay.FormatPrimitive(key, quoteStrings: true, useHexadecimalNumbers: false);
+            return type is null ? literal : $"({type.ToDisplayString()})({literal})";
+        }
+
         public static ITypeSymbol UnNull(this ITypeSymbol type)
         {
             return type.WithNullableAnnotation(NullableAnnotation.NotAnnotated);

@@ -209,11 +209,7 @@ class ServiceNode : AttributeBase
         if (Keyed == null)
             return false;
 
-        // The key is written as a C# literal, so true stays lower case and a string or char is
-        // quoted and escaped; it is cast to the key expression's type, so an enum or long key
-        // keeps its type, e.g. (MyEnum)(1).
-        var literal = SymbolDisplay.FormatPrimitive(Keyed, quoteStrings: true, useHexadecimalNumbers: false);
-        textWriter.WriteLine($"object? keyed = {(keyedType is null ? literal : $"({keyedType.ToDisplayString()})({literal})")};");
+        textWriter.WriteLine($"object? keyed = {Keyed.GetKeyedCode(keyedType)};");
 
         argList.Add($"keyed");
         return true;

@@ -1,5 +1,4 @@
 using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using DalviVex.Injection.Base;
 using System.CodeDom.Compiler;
@@ -247,11 +246,7 @@ namespace DalviVex.Injection.Injections
             if (Keyed is null) return;
 
             arguments.Add("keyed");
-            // The key is written as a C# literal, so true stays lower case and a string or char is
-            // quoted and escaped; it is cast to the key expression's type, so an enum or long key
-            // keeps its type, e.g. (MyEnum)(1).
-            var literal = SymbolDisplay.FormatPrimitive(Keyed, quoteStrings: true, useHexadecimalNumbers: false);
-            writer.WriteLine($"object? keyed = {(keyedType is null ? literal : $"({keyedType.ToDisplayString()})({literal})")};");
+            writer.WriteLine($"object? keyed = {Keyed.GetKeyedCode(keyedType)};");
         }
 
         private string GetMethodName()
