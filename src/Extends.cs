@@ -40,7 +40,7 @@ namespace DalviVex
         /// </summary>
         public static INamedTypeSymbol ReplaceGenericArgument(this INamedTypeSymbol serviceType, INamedTypeSymbol implementType)
         {
-            return new Injection.Injections.ReplaceGeneric(serviceType, implementType).TmplementType;
+            return new Injection.Injections.ReplaceGeneric(serviceType, implementType).ImplementType;
         }
 
         /// <summary>

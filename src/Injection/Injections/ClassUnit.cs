@@ -48,6 +48,6 @@ public class ClassUnit : InjectionUnitBase
         arguments.Add("implement");
         // Example: for class Foo this writes var implement = typeof(Foo); and passes implement as
         // a registration argument. A generic class takes the attribute's generic replacement.
-        writer.WriteLine($"var implement = typeof({attribute.ReplaceGeneric.TmplementType.TryUnGeneric().ToDisplayString()});");
+        writer.WriteLine($"var implement = typeof({attribute.ReplaceGeneric.ImplementType.TryUnGeneric().ToDisplayString()});");
     }
 }

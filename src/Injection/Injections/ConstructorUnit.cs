@@ -42,13 +42,13 @@ public class ConstructorUnit : InjectionUnitBase
     {
         // The implementation type comes from the attribute's generic replacement, so a generic
         // class can be constructed with concrete arguments.
-        var tmplementType = attribute.ReplaceGeneric.TmplementType;
+        var implementType = attribute.ReplaceGeneric.ImplementType;
 
         arguments.Add("implement");
         // Keyed registrations need the (IServiceProvider, object?) factory shape so the service
         // key can reach parameters marked ServiceKey.
         var signature = attribute.IsKeyed ? "static object implement(IServiceProvider s, object? k) => new" : "static object implement(IServiceProvider s) => new";
-        writer.WriteLine($"{signature} {tmplementType.ToDisplayString()}");
+        writer.WriteLine($"{signature} {implementType.ToDisplayString()}");
         writer.WriteLine("(");
         var last = Constructor.Parameters.LastOrDefault();
         foreach (var item in Constructor.Parameters)

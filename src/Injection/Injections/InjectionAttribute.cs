@@ -167,7 +167,7 @@ namespace DalviVex.Injection.Injections
             // implementation or factory.
             var strs = new List<string>();
             var serviceType = GetServiceType();
-            var implementType = ReplaceGeneric.TmplementType;
+            var implementType = ReplaceGeneric.ImplementType;
             var serviceTypeCode = $"typeof({serviceType.TryUnGeneric().ToDisplayString()})";
 
             if (Factory is not null)

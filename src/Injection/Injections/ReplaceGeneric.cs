@@ -4,10 +4,10 @@ using DalviVex.Injection.Base;
 namespace DalviVex.Injection.Injections
 {
     /// <summary> 泛型替换器 </summary>
-    public class ReplaceGeneric(INamedTypeSymbol serviceType, INamedTypeSymbol tmplementType)
+    public class ReplaceGeneric(INamedTypeSymbol serviceType, INamedTypeSymbol implementType)
     {
         /// <summary> 替换后的类型 </summary>
-        public INamedTypeSymbol TmplementType => resType ??= GetTmplementType();
+        public INamedTypeSymbol ImplementType => resType ??= GetImplementType();
         private INamedTypeSymbol? resType;
 
         /// <summary>
@@ -15,16 +15,16 @@ namespace DalviVex.Injection.Injections
         /// parameter name. Example: Impl&lt;T&gt; : IRepo&lt;T&gt; with service IRepo&lt;int&gt;
         /// gives Impl&lt;int&gt;.
         /// </summary>
-        private INamedTypeSymbol GetTmplementType()
+        private INamedTypeSymbol GetImplementType()
         {
-            if (!tmplementType.IsGenericType || tmplementType.EqualsDefault(serviceType))
+            if (!implementType.IsGenericType || implementType.EqualsDefault(serviceType))
             {
-                return tmplementType;
+                return implementType;
             }
 
             var targetType = FindTargetType();
             var types = GetTypes(targetType).ToArray();
-            return tmplementType.Construct(types);
+            return implementType.Construct(types);
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace DalviVex.Injection.Injections
                 .GroupBy(x => x.t.Name)
                 .ToDictionary(x => x.Key, x => x.First().i);
 
-            foreach (var type in tmplementType.TypeParameters)
+            foreach (var type in implementType.TypeParameters)
             {
                 if (!types.TryGetValue(type.Name, out var i)) continue;
 
@@ -53,11 +53,11 @@ namespace DalviVex.Injection.Injections
         private INamedTypeSymbol FindTargetType()
         {
             var originalD = serviceType.OriginalDefinition;
-            foreach (var type in GetBaseTypes(tmplementType).Concat(tmplementType.AllInterfaces))
+            foreach (var type in GetBaseTypes(implementType).Concat(implementType.AllInterfaces))
             {
                 if (type.OriginalDefinition.EqualsDefault(originalD)) return type;
             }
-            return tmplementType;
+            return implementType;
         }
 
         private IEnumerable<INamedTypeSymbol> GetBaseTypes(INamedTypeSymbol namedType)
