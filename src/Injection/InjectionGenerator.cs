@@ -171,7 +171,7 @@ namespace DalviVex.Injection
 
                 foreach (var data in array)
                 {
-                    Buid(writer, data, context);
+                    Build(writer, data, context);
                 }
                 // Add endregion
                 writer.WriteLine("#endregion");
@@ -190,14 +190,14 @@ namespace DalviVex.Injection
         /// <param name="writer"></param>
         /// <param name="data"></param>
         /// <param name="context"></param>
-        void Buid(IndentedTextWriter writer, InjectionAttribute data, SourceProductionContext context)
+        void Build(IndentedTextWriter writer, InjectionAttribute data, SourceProductionContext context)
         {
 
             // An entry that fails leaves a warning and a comment in its place, so the other
             // registrations are still written.
             try
             {
-                data.Buid(writer);
+                data.Build(writer);
             }
             catch (Error ex)
             {

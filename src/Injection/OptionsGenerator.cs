@@ -157,7 +157,7 @@ public class OptionsGenerator : Base.GeneratorBase
     {
         try
         {
-            item.Buid(writer);
+            item.Build(writer);
         }
         catch (Error ex)
         {

@@ -59,6 +59,6 @@ namespace DalviVex.Injection.Base
             return data.GetTypeSymbol(GenericArgumentTypeSyntax!) as INamedTypeSymbol;
         }
 
-        internal abstract void Buid(IndentedTextWriter writer);
+        internal abstract void Build(IndentedTextWriter writer);
     }
 }

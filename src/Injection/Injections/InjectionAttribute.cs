@@ -152,16 +152,16 @@ namespace DalviVex.Injection.Injections
             PropertyServiceType = data.GetTypeSymbol(typeOf.Type) as INamedTypeSymbol;
         }
 
-        internal override void Buid(IndentedTextWriter writer)
+        internal override void Build(IndentedTextWriter writer)
         {
             // The marker's file and line go into the generated code as a comment, and each
             // registration gets its own scope so the serviceType, implementType and keyed locals
             // do not clash.
             writer.WriteLine($"// {AttributeSyntax?.GetFileLineInfo("^")}");
-            writer.WriteScope(() => BuidCode(writer));
+            writer.WriteScope(() => BuildCode(writer));
         }
 
-        private void BuidCode(IndentedTextWriter writer)
+        private void BuildCode(IndentedTextWriter writer)
         {
             // Collects the argument expressions in call order: service type, then key, then
             // implementation or factory.

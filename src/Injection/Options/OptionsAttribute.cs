@@ -123,7 +123,7 @@ public class OptionsAttribute(TransformData data) : AttributeBase<OptionsClassUn
         return typeSymbol;
     }
 
-    internal override void Buid(IndentedTextWriter writer)
+    internal override void Build(IndentedTextWriter writer)
     {
         var typeSymbol = GetTypeSymbol() ?? throw new Exception("不应为空");
         Error.CheckInstanceType(typeSymbol, data.Compilation, optionsTypeNode ?? data.SyntaxNode);
