@@ -65,9 +65,9 @@ namespace DalviVex
             use_method_name = "Use" + this.root_namespace.Replace('.', '_');
             // An explicit build property overrides the derived name; spaces and dots both become
             // underscores.
-            if (globalOptions.TryGetValue("build_property.dalvivex_injection_usemethodname", out var className) && className.Trim() is { Length: > 0 })
+            if (globalOptions.TryGetValue("build_property.dalvivex_injection_usemethodname", out var useMethodName) && useMethodName.Trim() is { Length: > 0 })
             {
-                use_method_name = className.Trim().Replace(' ', '_').Replace('.', '_');
+                use_method_name = useMethodName.Trim().Replace(' ', '_').Replace('.', '_');
             }
         }
         internal void WriteClassStart(System.CodeDom.Compiler.IndentedTextWriter textWriter)

@@ -95,7 +95,7 @@ namespace DalviVex.Injection
         /// Keyed factories must match the keyed signature given in the sc01 description, which has
         /// a service provider, an object key and the service as return.
         /// </summary>
-        internal static DiagnosticDescriptor KeydSignatureError { get; } = Create("sc03",
+        internal static DiagnosticDescriptor KeyedSignatureError { get; } = Create("sc03",
             description: """
                          签名要求如下：
                          键控: Func<IServiceProvider, object?>

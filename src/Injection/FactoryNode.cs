@@ -96,7 +96,7 @@ namespace DalviVex.Injection
                 return;
             }
             var text = $"'{method}'方法签名不正确!";
-            throw ErrorExtEnd.CreateError(Error.KeydSignatureError, text, Node);
+            throw ErrorExtEnd.CreateError(Error.KeyedSignatureError, text, Node);
         }
         private void StandardSignature(IMethodSymbol method)
         {

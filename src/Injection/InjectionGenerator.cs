@@ -111,7 +111,7 @@ namespace DalviVex.Injection
                 .GroupBy(x => x.GroupKey);
 
 
-            var db = Writer(writer =>
+            var stringBuilder = Writer(writer =>
             {
                 WriteClassStart(writer);
                 writer.WriteScope(() =>
@@ -122,10 +122,10 @@ namespace DalviVex.Injection
             var time = (DateTime.Now - start).TotalMilliseconds;
             // The header goes in after the body is written so that the elapsed time includes
             // writing the code.
-            db.Insert(0, $"/* [{index}] {version} {time:0}ms */\r\n");
+            stringBuilder.Insert(0, $"/* [{index}] {version} {time:0}ms */\r\n");
 
             // 生成最终源代码
-            string source = db.ToString();
+            string source = stringBuilder.ToString();
             context.AddSource("DalviVex.Injection.Extension.cs", source);
         }
 

@@ -45,9 +45,9 @@ namespace DalviVex.Injection.Base
                 project_dir = dir;
             }
 
-            if (globalOptions.TryGetValue("build_property.rootnamespace", out var _rootNS))
+            if (globalOptions.TryGetValue("build_property.rootnamespace", out var rootNamespace))
             {
-                var value = _rootNS.Trim();
+                var value = rootNamespace.Trim();
                 if (value is { Length: > 0 })
                 {
                     root_namespace = value;

@@ -75,7 +75,7 @@ public class ConstructorUnit : InjectionUnitBase
         var typeDisplayString = p.Type.ToDisplayString();
         // Optional parameters use GetService, which yields null when unregistered; required ones
         // use GetRequiredService, which throws.
-        var Required = p.IsOptional ? "" : "Required";
+        var required = p.IsOptional ? "" : "Required";
 
         foreach (var item in p.GetAttributes())
         {
@@ -88,7 +88,7 @@ public class ConstructorUnit : InjectionUnitBase
                 // The key is copied verbatim as a C# literal from the FromKeyedServices
                 // constructor argument.
                 var value = item.ConstructorArguments[0].ToCSharpString();
-                return $"s.Get{Required}KeyedService<{typeDisplayString}>({value})";
+                return $"s.Get{required}KeyedService<{typeDisplayString}>({value})";
             }
             else if (attributeClassName == "Microsoft.Extensions.DependencyInjection.ServiceKeyAttribute")
             {
@@ -105,7 +105,7 @@ public class ConstructorUnit : InjectionUnitBase
             }
         }
 
-        return $"s.Get{Required}Service<{typeDisplayString}>()";
+        return $"s.Get{required}Service<{typeDisplayString}>()";
     }
 
     private static string GetServiceKeyCode(IParameterSymbol p, InjectionAttribute attribute)

@@ -107,21 +107,21 @@ public class FactoryUnit : InjectionUnitBase
 
         var nameof = arg.Expression;
 
-        var methdo = data.GetSymbolInfo(nameof) as IMethodSymbol;
-        if (methdo == null)
+        var method = data.GetSymbolInfo(nameof) as IMethodSymbol;
+        if (method == null)
         {
             var message = $"找不到名为'{identifier}'的静态方法";
             throw ErrorExtEnd.CreateError(Error.NotFoundMethodName, message, node);
         }
 
-        return methdo;
+        return method;
     }
 
     private void CheckKeyedSignature(IMethodSymbol method)
     {
         if (FindSignature(method, serviceProvider, "object")) return;
         var message = $"'{method}'方法签名不正确!";
-        throw ErrorExtEnd.CreateError(Error.KeydSignatureError, message, node);
+        throw ErrorExtEnd.CreateError(Error.KeyedSignatureError, message, node);
     }
 
     private void StandardSignature(IMethodSymbol method)

@@ -52,10 +52,10 @@ namespace DalviVex.Injection.Injections
         /// </summary>
         private INamedTypeSymbol FindTargetType()
         {
-            var originalD = serviceType.OriginalDefinition;
+            var originalDefinition = serviceType.OriginalDefinition;
             foreach (var type in GetBaseTypes(implementType).Concat(implementType.AllInterfaces))
             {
-                if (type.OriginalDefinition.EqualsDefault(originalD)) return type;
+                if (type.OriginalDefinition.EqualsDefault(originalDefinition)) return type;
             }
             return implementType;
         }
