@@ -16,7 +16,7 @@ namespace DalviVex.Injection
         public ConstructorNode(TransformData data, ConstructorDeclarationSyntax node) : base(node)
         {
             compilation = data.SemanticModel.Compilation;
-            ctor = data.GetDeclaredSymbol(node) as IMethodSymbol ?? throw ErrorExtEnd.CreateError(Error.Unexpected, "构造函数不应为空", node);
+            ctor = data.GetDeclaredSymbol(node) as IMethodSymbol ?? throw ErrorExtends.CreateError(Error.Unexpected, "构造函数不应为空", node);
             argumentTypes = ctor.Parameters.Select(x => x.Type).ToArray();
         }
         public override INamedTypeSymbol GetNamedTypeSymbol()

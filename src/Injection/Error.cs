@@ -12,7 +12,7 @@ namespace DalviVex.Injection
         public Error(string message, SyntaxNode? node = null) : base(message)
         {
             // Starts with the general descriptor; CreateError replaces it with the specific one.
-            Value = Unexpected;
+            Descriptor = Unexpected;
             Node = node;
         }
 
@@ -35,7 +35,7 @@ namespace DalviVex.Injection
                 helpLinkUri: null);
         }
 
-        public DiagnosticDescriptor Value { get; set; } 
+        public DiagnosticDescriptor Descriptor { get; set; } 
 
         public SyntaxNode? Node { get; set; }
 
@@ -53,7 +53,7 @@ namespace DalviVex.Injection
         /// With no node the diagnostic has no location and so is reported without a source
         /// position.
         /// </summary>
-        public Diagnostic? Diagnostic => Diagnostic.Create(Value, Node?.GetLocation(), Message);
+        public Diagnostic? Diagnostic => Diagnostic.Create(Descriptor, Node?.GetLocation(), Message);
 
 
         /// <summary>
@@ -145,20 +145,20 @@ namespace DalviVex.Injection
         internal static DiagnosticDescriptor Unexpected { get; } = Create("sc00");
     }
 
-    internal static class ErrorExtEnd
+    internal static class ErrorExtends
     {
         /// <summary>
         /// 错误描述
         /// </summary>
-        /// <param name="dd"></param>
+        /// <param name="descriptor"></param>
         /// <param name="message"></param>
         /// <param name="node"></param>
         /// <returns></returns>
-        public static Error CreateError(this DiagnosticDescriptor dd, string message, SyntaxNode? node = null)
+        public static Error CreateError(this DiagnosticDescriptor descriptor, string message, SyntaxNode? node = null)
         {
             return new Error(message, node)
             {
-                Value = dd
+                Descriptor = descriptor
             };
         }
     }

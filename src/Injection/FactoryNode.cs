@@ -22,7 +22,7 @@ namespace DalviVex.Injection
                 return;
             }
             var text = $"要求'{method.Name}'必须为静态方法";
-            throw ErrorExtEnd.CreateError(Error.RequiredStatic, text, node);
+            throw ErrorExtends.CreateError(Error.RequiredStatic, text, node);
         }
         /// <summary>
         /// Any other expression form is reported as unexpected.
@@ -50,7 +50,7 @@ namespace DalviVex.Injection
             var expr = nameNode.Expression;
             if (data.GetSymbolInfo(expr) is not IMethodSymbol method)
             {
-                throw ErrorExtEnd.CreateError(Error.NotFoundMethodName, $"找不到名为'{expr}'的静态方法", node);
+                throw ErrorExtends.CreateError(Error.NotFoundMethodName, $"找不到名为'{expr}'的静态方法", node);
             }
             return new FactoryNode(method, expr, data.SemanticModel.Compilation);
         }
@@ -69,7 +69,7 @@ namespace DalviVex.Injection
                 return new FactoryNode(method, node, data.SemanticModel.Compilation);
             }
             var text = $"找不到名为'{name}'的静态方法";
-            throw ErrorExtEnd.CreateError(Error.NotFoundMethodName, text, node);
+            throw ErrorExtends.CreateError(Error.NotFoundMethodName, text, node);
         }
         /// <summary>
         /// The signature is checked after the instance type, so a wrong type is reported before a
@@ -96,7 +96,7 @@ namespace DalviVex.Injection
                 return;
             }
             var text = $"'{method}'方法签名不正确!";
-            throw ErrorExtEnd.CreateError(Error.KeyedSignatureError, text, Node);
+            throw ErrorExtends.CreateError(Error.KeyedSignatureError, text, Node);
         }
         private void StandardSignature(IMethodSymbol method)
         {
@@ -105,7 +105,7 @@ namespace DalviVex.Injection
                 return;
             }
             var text = $"'{method}'方法签名不正确!";
-            throw ErrorExtEnd.CreateError(Error.StandardSignatureError, text, Node);
+            throw ErrorExtends.CreateError(Error.StandardSignatureError, text, Node);
         }
         /// <summary>
         /// Any overload with the same name and exactly these parameter types passes, not only the

@@ -142,7 +142,7 @@ class ServiceNode : AttributeBase
         if (Factory != null && targetType is ConstructorNode constructor)
         {
             string message = "构造函数上不能使用factory！";
-            throw ErrorExtEnd.CreateError(Error.ProhibitFactory, message, Factory.Node);
+            throw ErrorExtends.CreateError(Error.ProhibitFactory, message, Factory.Node);
         }
 
         var serviceType = GetServiceType() ?? throw new NotImplementedException($"{nameof(GetServiceType)}() 不应为空");

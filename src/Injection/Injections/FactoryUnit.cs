@@ -55,7 +55,7 @@ public class FactoryUnit : InjectionUnitBase
             var message = $"'{method.Name}'必须为静态方法";
             // The generated registration calls the factory without an instance, so instance
             // methods are rejected with a diagnostic.
-            throw ErrorExtEnd.CreateError(Error.RequiredStatic,message,node);
+            throw ErrorExtends.CreateError(Error.RequiredStatic,message,node);
         }
         return method;
     }
@@ -88,7 +88,7 @@ public class FactoryUnit : InjectionUnitBase
         var findMember = type.GetMembers().OfType<IMethodSymbol>().FirstOrDefault(x => x.Name == name);
         if (findMember != null) return findMember;
         var message = $"找不到名为'{name}'的静态方法";
-        throw ErrorExtEnd.CreateError(Error.NotFoundMethodName, message, node);
+        throw ErrorExtends.CreateError(Error.NotFoundMethodName, message, node);
     }
 
     private IMethodSymbol GetMethod(TransformData data, InvocationExpressionSyntax node)
@@ -111,7 +111,7 @@ public class FactoryUnit : InjectionUnitBase
         if (method == null)
         {
             var message = $"找不到名为'{identifier}'的静态方法";
-            throw ErrorExtEnd.CreateError(Error.NotFoundMethodName, message, node);
+            throw ErrorExtends.CreateError(Error.NotFoundMethodName, message, node);
         }
 
         return method;
@@ -121,14 +121,14 @@ public class FactoryUnit : InjectionUnitBase
     {
         if (FindSignature(method, serviceProvider, "object")) return;
         var message = $"'{method}'方法签名不正确!";
-        throw ErrorExtEnd.CreateError(Error.KeyedSignatureError, message, node);
+        throw ErrorExtends.CreateError(Error.KeyedSignatureError, message, node);
     }
 
     private void StandardSignature(IMethodSymbol method)
     {
         if (FindSignature(method, serviceProvider)) return;
         var message = $"'{method}'方法签名不正确!";
-        throw ErrorExtEnd.CreateError(Error.StandardSignatureError, message, node);
+        throw ErrorExtends.CreateError(Error.StandardSignatureError, message, node);
     }
 
     /// <summary>
@@ -197,7 +197,7 @@ public class FactoryUnit : InjectionUnitBase
         if (injection.Target is ConstructorUnit)
         {
             var message = $"构造函数上不能使用factory！";
-            throw ErrorExtEnd.CreateError(Error.ProhibitFactory, message, node);
+            throw ErrorExtends.CreateError(Error.ProhibitFactory, message, node);
         }
 
         if (injection.IsKeyed)

@@ -207,7 +207,7 @@ namespace DalviVex.Injection.Injections
                 // implementation code needs concrete type arguments.
                 if (serviceType.IsGenericType && serviceType.IsOriginalGenericType())
                 {
-                    throw ErrorExtEnd.CreateError(Error.RequireGenericArguments, "需要指定泛型实参！", AttributeSyntax!);
+                    throw ErrorExtends.CreateError(Error.RequireGenericArguments, "需要指定泛型实参！", AttributeSyntax!);
                 }
                 AddServiceType();
                 AddHandleKeyed();
