@@ -70,7 +70,7 @@ namespace DalviVex
                 use_method_name = useMethodName.Trim().Replace(' ', '_').Replace('.', '_');
             }
         }
-        internal void WriteClassStart(System.CodeDom.Compiler.IndentedTextWriter textWriter)
+        internal void WriteClassStart(IndentedTextWriter textWriter)
         {
             // The generated file disables all warnings and declares a file-scoped partial class,
             // so other generated parts can add members to the same class.

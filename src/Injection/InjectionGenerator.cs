@@ -17,8 +17,7 @@ namespace DalviVex.Injection
     {
         protected override IncrementalValuesProvider<TransformData> GetCollects(IncrementalGeneratorInitializationContext context)
         {
-            var syntaxProvider = context.SyntaxProvider;
-            return syntaxProvider.CreateSyntaxProvider(IsTarget, Transform);
+            return context.SyntaxProvider.CreateSyntaxProvider(IsTarget, Transform);
         }
 
         static bool IsTarget(SyntaxNode node, CancellationToken token)
@@ -125,8 +124,7 @@ namespace DalviVex.Injection
             stringBuilder.Insert(0, $"/* [{index}] {version} {time:0}ms */\r\n");
 
             // 生成最终源代码
-            string source = stringBuilder.ToString();
-            context.AddSource("DalviVex.Injection.Extension.cs", source);
+            context.AddSource("DalviVex.Injection.Extension.cs", stringBuilder.ToString());
         }
 
         private void WriteClassBody(IndentedTextWriter writer, IEnumerable<IGrouping<string, InjectionAttribute>> groups, SourceProductionContext context)

@@ -21,8 +21,7 @@ public class OptionsGenerator : Base.GeneratorBase
     protected override IncrementalValuesProvider<TransformData> GetCollects(
         IncrementalGeneratorInitializationContext context)
     {
-        var collect = context.SyntaxProvider.CreateSyntaxProvider(IsTarget, Transform);
-        return collect;
+        return context.SyntaxProvider.CreateSyntaxProvider(IsTarget, Transform);
     }
 
     /// <summary>
@@ -129,8 +128,7 @@ public class OptionsGenerator : Base.GeneratorBase
         });
         var compileTime = (DateTime.Now - start).TotalMilliseconds;
         stringBuilder.Insert(0, $"/* [{index}] {version} {compileTime:0}ms */\r\n");
-        var source = stringBuilder.ToString();
-        context.AddSource("DalviVex.Injection.Options.Extension.cs", source);
+        context.AddSource("DalviVex.Injection.Options.Extension.cs", stringBuilder.ToString());
     }
 
     private void BuildCode(IndentedTextWriter writer, IEnumerable<OptionsAttribute> items, SourceProductionContext context)

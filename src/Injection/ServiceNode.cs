@@ -73,7 +73,7 @@ class ServiceNode : AttributeBase
         if (node.NameEquals is not { } nameEq)
             return;
 
-        var nameText = ((SimpleNameSyntax)nameEq.Name).Identifier.Text;
+        var nameText = nameEq.Name.Identifier.Text;
         var exp = node.Expression;
         var value = data.GetConstantValue(exp);
         var valueStr = $"{value}";

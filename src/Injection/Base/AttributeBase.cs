@@ -56,7 +56,7 @@ namespace DalviVex.Injection.Base
             if (AttributeSyntax.Name is not GenericNameSyntax syntax) return null;
             // Only the first type argument is used; extra ones are ignored.
             GenericArgumentTypeSyntax = syntax.TypeArgumentList.Arguments[0];
-            return data.GetTypeSymbol(GenericArgumentTypeSyntax!) as INamedTypeSymbol;
+            return data.GetTypeSymbol(GenericArgumentTypeSyntax) as INamedTypeSymbol;
         }
 
         internal abstract void Build(IndentedTextWriter writer);

@@ -161,8 +161,7 @@ public class FactoryUnit : InjectionUnitBase
         Check(injection, method);
         var methodType = method.ContainingType;
         var serviceType = injection.GetServiceType();
-        var methodPath = GetMethodPath(method, methodType, serviceType);
-        return methodPath;
+        return GetMethodPath(method, methodType, serviceType);
     }
 
     private string GetMethodPath(IMethodSymbol method, INamedTypeSymbol methodType, INamedTypeSymbol serviceType)
@@ -174,7 +173,7 @@ public class FactoryUnit : InjectionUnitBase
             Error.CheckInstanceType(serviceType, data.Compilation, node);
             //获取构造后泛型类上方法
             var methodOfServiceType = methodType.OriginalDefinition
-                .Construct(serviceType.TypeArguments.AsSpan().ToArray())
+                .Construct(serviceType.TypeArguments.ToArray())
                 .GetMembers().OfType<IMethodSymbol>()
                 .First(x => x.OriginalDefinition.EqualsDefault(method.OriginalDefinition));
             return GetMethodPath(methodOfServiceType);

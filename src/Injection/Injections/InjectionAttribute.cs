@@ -29,10 +29,9 @@ namespace DalviVex.Injection.Injections
         /// </summary>
         protected override InjectionUnitBase GetTarget()
         {
-            var result = AttributeSyntax.Ancestors()
+            return AttributeSyntax.Ancestors()
                 .Select(CreateUnit).OfType<InjectionUnitBase>().FirstOrDefault()
             ?? throw new Exception($"找不到类型或构造函数: {data.SyntaxTree}");
-            return result;
         }
 
         private UnitBase? CreateUnit(SyntaxNode node)
@@ -108,9 +107,7 @@ namespace DalviVex.Injection.Injections
             var nameEquals = node.NameEquals;
             if (nameEquals is null) return;
 
-            // The cast assumes the named argument is a simple name, which holds for attribute
-            // named arguments.
-            var name = ((SimpleNameSyntax)nameEquals.Name).Identifier.Text;
+            var name = nameEquals.Name.Identifier.Text;
             var expression = node.Expression;
             var value = data.GetConstantValue(expression);
             var valueText = $"{value}";
@@ -157,7 +154,7 @@ namespace DalviVex.Injection.Injections
             // The marker's file and line go into the generated code as a comment, and each
             // registration gets its own scope so the serviceType, implementType and keyed locals
             // do not clash.
-            writer.WriteLine($"// {AttributeSyntax?.GetFileLineInfo("^")}");
+            writer.WriteLine($"// {AttributeSyntax.GetFileLineInfo("^")}");
             writer.WriteScope(() => BuildCode(writer));
         }
 
@@ -207,7 +204,7 @@ namespace DalviVex.Injection.Injections
                 // implementation code needs concrete type arguments.
                 if (serviceType.IsGenericType && serviceType.IsOriginalGenericType())
                 {
-                    throw ErrorExtends.CreateError(Error.RequireGenericArguments, "需要指定泛型实参！", AttributeSyntax!);
+                    throw ErrorExtends.CreateError(Error.RequireGenericArguments, "需要指定泛型实参！", AttributeSyntax);
                 }
                 AddServiceType();
                 AddHandleKeyed();

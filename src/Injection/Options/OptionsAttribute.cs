@@ -23,8 +23,7 @@ public class OptionsAttribute(TransformData data) : AttributeBase<OptionsClassUn
         {
             if (item is ClassDeclarationSyntax node)
             {
-                var classUnit = new OptionsClassUnit(data, node);
-                return classUnit;
+                return new OptionsClassUnit(data, node);
             }
         }
         throw new Exception($"找不到类型或构造函数: {data.SyntaxTree}");
@@ -119,19 +118,17 @@ public class OptionsAttribute(TransformData data) : AttributeBase<OptionsClassUn
     private INamedTypeSymbol GetTypeSymbol()
     {
         // Priority: generic type argument, then Type property, then the annotated class itself.
-        var typeSymbol = GenericArgument ?? OptionsType ?? Target.Type;
-        return typeSymbol;
+        return GenericArgument ?? OptionsType ?? Target.Type;
     }
 
     internal override void Build(IndentedTextWriter writer)
     {
         var typeSymbol = GetTypeSymbol() ?? throw new Exception("不应为空");
         Error.CheckInstanceType(typeSymbol, data.Compilation, optionsTypeNode ?? data.SyntaxNode);
-        writer.WriteLine("// " + AttributeSyntax.GetFileLineInfo(Base.GeneratorBase.project_dir!));
+        writer.WriteLine("// " + AttributeSyntax.GetFileLineInfo(Base.GeneratorBase.project_dir));
 
         var parameters = new List<string>();
 
-        var Name = this.Name;
         // A name, when present, must come first because the named Configure overload takes the
         // name before the configuration.
         if (Name != null && Name.Length > 0)
@@ -141,7 +138,6 @@ public class OptionsAttribute(TransformData data) : AttributeBase<OptionsClassUn
 
         // Example: Key "Db" gives service.Configure<T>(config.GetSection("Db")); no key gives
         // service.Configure<T>(config).
-        var Key = this.Key;
         if (Key != null && Key.Length > 0)
         {
             parameters.Add($"config.GetSection(\"{Key}\")");
